@@ -11,7 +11,8 @@ namespace BrimeNia
 {
     public class OnlineInstallerForm : Form
     {
-        private const string PrimaryFeedYml = "https://updates.example/latest.yml";
+        private static readonly string UpdateServer = Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example/";
+        private static readonly string PrimaryFeedYml = UpdateServer + "latest.yml";
         private const string PrimaryFeedJson = "https://updates.example/latest.json";
 
         private Label lblTitle;
@@ -27,9 +28,9 @@ namespace BrimeNia
 
         // Fallback download locations, tried in order
         private static readonly string[] PrimaryCandidates = new string[] {
-            "https://updates.example/Shujas-Downloader-Pro-Setup.exe",
-            "https://updates.example/Prilanor's%20Downloader%20Pro%20Setup%201.1.3.exe",
-            "https://updates.example/shujas-downloader-pro-setup-1.1.3.exe",
+            UpdateServer + "Shujas-Downloader-Pro-Setup.exe",
+            UpdateServer + "Prilanor's%20Downloader%20Pro%20Setup%201.1.3.exe",
+            UpdateServer + "shujas-downloader-pro-setup-1.1.3.exe",
             "https://drive.google.com/uc?export=download&id=YOUR_FILE_ID"
         };
 
@@ -211,7 +212,7 @@ namespace BrimeNia
 
                         if (result == DialogResult.Yes) {
                             try {
-                                System.Diagnostics.Process.Start("https://updates.example/sdm");
+                                System.Diagnostics.Process.Start(UpdateServer + "sdm");
                             } catch { }
                         }
                         this.BeginInvoke((Action)(() => this.Close()));
@@ -246,7 +247,7 @@ namespace BrimeNia
                     var match = System.Text.RegularExpressions.Regex.Match(content, @"path:\s*(.+)");
                     if (match.Success) {
                         string path = match.Groups[1].Value.Trim();
-                        urls.Add("https://updates.example/" + Uri.EscapeDataString(path));
+                        urls.Add(UpdateServer + Uri.EscapeDataString(path));
                     }
                 }
             } catch { }
