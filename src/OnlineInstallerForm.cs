@@ -27,7 +27,7 @@ namespace BrimeNia
         private Thread downloadThread;
 
         // Fallback download locations, tried in order
-        private static readonly string[] PrimaryCandidates = new string[] {
+        private static readonly string[] FallbackCandidates = new string[] {
             UpdateServer + "Shujas-Downloader-Pro-Setup.exe",
             UpdateServer + "Prilanor's%20Downloader%20Pro%20Setup%201.1.3.exe",
             UpdateServer + "shujas-downloader-pro-setup-1.1.3.exe",
@@ -161,11 +161,11 @@ namespace BrimeNia
                 try
                 {
                     // Step 1: Build the list of download sources, led by the one named in latest.yml
-                    List<string> dynamicFeeds = BuildCandidateUrls();
+                    List<string> candidateUrls = BuildCandidateUrls();
 
                     // Step 2: Try downloading from candidates in sequence
                     string tempFilePath = null;
-                    foreach (string url in dynamicFeeds)
+                    foreach (string url in candidateUrls)
                     {
                         if (isCancelled) return;
                         SetStatus("Probing download source: " + GetHostName(url) + "...", "0%", "Verifying server availability...", 0);
@@ -252,7 +252,7 @@ namespace BrimeNia
                 }
             } catch { }
 
-            foreach (string c in PrimaryCandidates) {
+            foreach (string c in FallbackCandidates) {
                 if (!urls.Contains(c)) urls.Add(c);
             }
 
@@ -289,7 +289,7 @@ namespace BrimeNia
                         int bytesRead;
                         DateTime lastUpdateTime = DateTime.Now;
                         long lastDownloadedBytes = 0;
-                        double speedMBps = 0;
+                        double bytesPerSecond = 0;
 
                         while ((bytesRead = responseStream.Read(buffer, 0, buffer.Length)) > 0)
                         {
@@ -303,27 +303,27 @@ namespace BrimeNia
 
                             if (secondsElapsed >= 0.4)
                             {
-                                speedMBps = (downloadedBytes - lastDownloadedBytes) / secondsElapsed;
+                                bytesPerSecond = (downloadedBytes - lastDownloadedBytes) / secondsElapsed;
                                 lastDownloadedBytes = downloadedBytes;
                                 lastUpdateTime = now;
 
                                 double downloadedMB = downloadedBytes / 1048576.0;
-                                double speedVal = speedMBps / 1048576.0;
+                                double speedMBps = bytesPerSecond / 1048576.0;
 
                                 if (totalBytes > 0)
                                 {
                                     int progress = (int)((downloadedBytes * 100) / totalBytes);
                                     if (progress > 100) progress = 100;
                                     double totalMB = totalBytes / 1048576.0;
-                                    double remainingSec = speedMBps > 1000 ? (totalBytes - downloadedBytes) / speedMBps : 0;
+                                    double remainingSec = bytesPerSecond > 1000 ? (totalBytes - downloadedBytes) / bytesPerSecond : 0;
                                     string timeStr = remainingSec > 0 ? string.Format("{0:0}s remaining", remainingSec) : "";
 
-                                    string detailStr = string.Format("{0:0.0} / {1:0.0} MB  ({2:0.0} MB/s)  {3}", downloadedMB, totalMB, speedVal, timeStr);
+                                    string detailStr = string.Format("{0:0.0} / {1:0.0} MB  ({2:0.0} MB/s)  {3}", downloadedMB, totalMB, speedMBps, timeStr);
                                     SetStatus("Downloading Prilanor's Downloader Pro...", progress + "%", detailStr, progress);
                                 }
                                 else
                                 {
-                                    string detailStr = string.Format("{0:0.0} MB downloaded  ({1:0.0} MB/s)", downloadedMB, speedVal);
+                                    string detailStr = string.Format("{0:0.0} MB downloaded  ({1:0.0} MB/s)", downloadedMB, speedMBps);
                                     SetStatus("Downloading Prilanor's Downloader Pro...", "", detailStr, -1);
                                 }
                             }
