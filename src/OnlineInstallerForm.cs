@@ -160,10 +160,10 @@ namespace BrimeNia
             {
                 try
                 {
-                    // Step 1: Build the list of download sources, led by the one named in latest.yml
+                    // Build the list of download sources, led by the one named in latest.yml
                     List<string> candidateUrls = BuildCandidateUrls();
 
-                    // Step 2: Try downloading from candidates in sequence
+                    // Try downloading from candidates in sequence
                     string tempFilePath = null;
                     foreach (string url in candidateUrls)
                     {
@@ -346,7 +346,7 @@ namespace BrimeNia
                 // Must be at least 15MB to be our full offline EXE
                 if (info.Length < 15 * 1024 * 1024) return false;
 
-                // Verify 'MZ' Windows Pe magic bytes at the beginning
+                // Verify 'MZ' Windows PE magic bytes at the beginning
                 using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read)) {
                     byte[] header = new byte[2];
                     if (fs.Read(header, 0, 2) < 2) return false;
