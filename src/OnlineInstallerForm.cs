@@ -342,9 +342,8 @@ namespace BrimeNia
         {
             try {
                 if (!File.Exists(filePath)) return false;
-                FileInfo info = new FileInfo(filePath);
                 // Must be at least 15MB to be our full offline EXE
-                if (info.Length < 15 * 1024 * 1024) return false;
+                if (new FileInfo(filePath).Length < 15 * 1024 * 1024) return false;
 
                 // Verify 'MZ' Windows PE magic bytes at the beginning
                 using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read)) {
@@ -360,8 +359,7 @@ namespace BrimeNia
         private string GetHostName(string url)
         {
             try {
-                Uri uri = new Uri(url);
-                return uri.Host;
+                return new Uri(url).Host;
             } catch {
                 return url;
             }
