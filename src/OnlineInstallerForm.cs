@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -193,7 +194,7 @@ namespace BrimeNia
                                 FileName = tempFilePath,
                                 UseShellExecute = true
                             };
-                            System.Diagnostics.Process.Start(psi);
+                            Process.Start(psi);
                             Thread.Sleep(1200);
                             this.BeginInvoke((Action)(() => this.Close()));
                         }
@@ -212,7 +213,7 @@ namespace BrimeNia
 
                         if (result == DialogResult.Yes) {
                             try {
-                                System.Diagnostics.Process.Start(UpdateServer + "sdm");
+                                Process.Start(UpdateServer + "sdm");
                             } catch { }
                         }
                         this.BeginInvoke((Action)(() => this.Close()));
@@ -237,14 +238,14 @@ namespace BrimeNia
             // Attempt to read the dynamic download path from the latest.yml feed
             try
             {
-                System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(PrimaryFeedYml);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(PrimaryFeedYml);
                 req.UserAgent = "SDM-Online-Installer/1.1";
                 req.Timeout = 4000;
-                using (System.Net.HttpWebResponse resp = (System.Net.HttpWebResponse)req.GetResponse())
-                using (System.IO.StreamReader reader = new System.IO.StreamReader(resp.GetResponseStream()))
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                using (StreamReader reader = new StreamReader(resp.GetResponseStream()))
                 {
                     string content = reader.ReadToEnd();
-                    var match = System.Text.RegularExpressions.Regex.Match(content, @"path:\s*(.+)");
+                    var match = Regex.Match(content, @"path:\s*(.+)");
                     if (match.Success) {
                         string path = match.Groups[1].Value.Trim();
                         urls.Add(UpdateServer + Uri.EscapeDataString(path));
